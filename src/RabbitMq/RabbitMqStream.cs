@@ -63,8 +63,10 @@ namespace RabbitMq
                         Message message) =>
                     {
                         var str = Encoding.UTF8.GetString(message.Data.Contents);
+                        Console.WriteLine($"{stream}: {str}");
                     }
                 });
+            _consumers.Add(consumer);
         }
 
         public async Task ReceiveStreamMessages<T, TH>(string streamName, Func<T, string, TH> func, TimeSpan? timeout = null)
@@ -125,7 +127,7 @@ namespace RabbitMq
             catch (Exception e)
             {
                 await Task.Delay(timeDelayReconnect);
-                await ReceiveStreamMessages(streamName, func, null);
+                await ReceiveStreamMessages(streamName, func, timeout);
             }
             
         }

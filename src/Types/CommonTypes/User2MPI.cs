@@ -1,0 +1,6 @@
+namespace CommonTypes
+{
+    public class User2MPI
+    {
+    }
+}
