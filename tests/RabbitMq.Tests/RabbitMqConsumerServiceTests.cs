@@ -14,6 +14,8 @@ namespace RabbitMq.Tests
             try
             {
                 await service.StartAsync(CancellationToken.None);
+                // ExecuteAsync runs on its own task: wait until it has bound the consumers
+                await service.ExecuteTask;
                 var id = Guid.NewGuid().ToString();
                 Assert.True(await Broker.SendThrough("extestdirect", ExchangeType.Direct, "global", id));
                 // demo.channel has two consumers in turn, and only the one without a function writes
