@@ -4,4 +4,4 @@ command -v rabbitmq-server >/dev/null || { apt-get update && DEBIAN_FRONTEND=non
 rabbitmq-plugins --offline enable rabbitmq_stream >/dev/null
 rabbitmqctl status >/dev/null 2>&1 || rabbitmq-server -detached
 for i in $(seq 60); do rabbitmqctl await_startup >/dev/null 2>&1 && break; sleep 2; done
-export HostNameRabbitMq=127.0.0.1 UserNameRabbitMq=guest PasswordRabbitMq=guest
+export HostNameRabbitMq=localhost UserNameRabbitMq=guest PasswordRabbitMq=guest

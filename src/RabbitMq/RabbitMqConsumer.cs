@@ -184,7 +184,16 @@ namespace RabbitMq
                 {
                     Console.WriteLine($"{queueName}: {message}");
                 }
-                func?.Invoke((T)Convert.ChangeType(message, typeof(T)));
+                try
+                {
+                    func?.Invoke((T)Convert.ChangeType(message, typeof(T)));
+                }
+                catch (Exception)
+                {
+                    // a message that cannot be handled is rejected, so that the next one comes
+                    consumerChannel.BasicReject(deliveryTag: ea.DeliveryTag, requeue: false);
+                    throw;
+                }
                 consumerChannel.BasicAck(deliveryTag: ea.DeliveryTag, multiple: false);
             };
             consumerChannel.BasicConsume(queue: queueName, autoAck: false, consumer: consumer);

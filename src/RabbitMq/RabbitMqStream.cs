@@ -15,14 +15,15 @@ namespace RabbitMq
         public StreamSystem? StreamSystem => _streamSystem;
         private readonly TimeSpan timeDelayReconnect = TimeSpan.FromSeconds(5);
         private List<Consumer> _consumers = new();
+        private readonly Task _init;
         
 
         public RabbitMqStream()
         {
-            Init();
+            _init = Init();
         }
 
-        private async void Init()
+        private async Task Init()
         {
             try
             {
@@ -30,20 +31,21 @@ namespace RabbitMq
                 {
                     UserName = Settings.UserNameRabbitMq,
                     Password = Settings.PasswordRabbitMq,
-                    Endpoints = new List<EndPoint>() { new  IPEndPoint(IPAddress.Parse(Settings.HostNameRabbitMq), Settings.PortRabbitMqStream ?? 5552) }
+                    Endpoints = new List<EndPoint>() { new DnsEndPoint(Settings.HostNameRabbitMq, Settings.PortRabbitMqStream ?? 5552) }
                 });
                 _streamSystem = system;
             }
             catch (Exception e)
             {
                 await Task.Delay(timeDelayReconnect);
-                Init();
+                await Init();
             }
             
         }
 
         public async Task ReceiveStreamMessages(string streamName)
         {
+            await _init;
             if (!(await _streamSystem.StreamExists(streamName)))
             {
                 await _streamSystem.CreateStream(new StreamSpec(streamName)
@@ -71,6 +73,7 @@ namespace RabbitMq
 
         public async Task ReceiveStreamMessages<T, TH>(string streamName, Func<T, string, TH> func, TimeSpan? timeout = null)
         {
+            await _init;
             try
             {
                 if (!(await _streamSystem.StreamExists(streamName)))
@@ -103,6 +106,7 @@ namespace RabbitMq
                             }
                             catch (Exception e)
                             {
+                                Console.WriteLine($"{streamName}: {e.Message}");
                             }
                         }
                     });

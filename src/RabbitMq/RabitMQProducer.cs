@@ -69,7 +69,7 @@ namespace RabbitMq
                         Password = password,
                     };
                 }
-                var connection = factory.CreateConnection();
+                using var connection = factory.CreateConnection();
                 using (var channel = connection.CreateModel())
                 {
                     SetDeclare(channel);
@@ -121,7 +121,7 @@ namespace RabbitMq
                         Password = password,
                     };
                 }
-                var connection = factory.CreateConnection();
+                using var connection = factory.CreateConnection();
                 using (var channel = connection.CreateModel())
                 {
                     SetDeclare(channel, autoDelete, arguments);
@@ -171,7 +171,7 @@ namespace RabbitMq
                     Password = password,
                 };
             }
-            var connection = factory.CreateConnection();
+            using var connection = factory.CreateConnection();
             using (var channel = connection.CreateModel())
             {
                 channel.QueueDeclare(queue: queueName,
@@ -249,7 +249,7 @@ namespace RabbitMq
                                 Password = password,
                             };
                         }
-                        var connection = factory.CreateConnection();
+                        using var connection = factory.CreateConnection();
                         using (var channel = connection.CreateModel())
                         {
                             channel.ExchangeDeclare(exchange: exchangeName,

@@ -2,6 +2,7 @@ using CommonTypes;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Exceptions;
 using System.Collections.Concurrent;
+using System.Net.NetworkInformation;
 using System.Text;
 
 namespace RabbitMq.Tests
@@ -81,6 +82,12 @@ namespace RabbitMq.Tests
             };
         }
 
+        public static int OpenConnections()
+        {
+            return IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(c => c.RemoteEndPoint.Port == (Settings.PortRabbitMq ?? 5672) && c.State == TcpState.Established);
+        }
+
         public static async Task Until(Func<bool> condition, int seconds = 10)
         {
             for (var i = 0; !condition(); i++)
@@ -89,5 +96,13 @@ namespace RabbitMq.Tests
                 await Task.Delay(100);
             }
         }
+    }
+
+    /// <summary>
+    /// Tests that swap the console or count connections run alone, after the others
+    /// </summary>
+    [CollectionDefinition(nameof(Alone), DisableParallelization = true)]
+    public class Alone
+    {
     }
 }

@@ -2,6 +2,7 @@ using RabbitMQ.Client;
 
 namespace RabbitMq.Tests
 {
+    [Collection(nameof(Alone))]
     public class RabbitMqConsumerServiceTests
     {
         [Fact]

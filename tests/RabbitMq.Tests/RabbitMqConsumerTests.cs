@@ -54,15 +54,17 @@ namespace RabbitMq.Tests
         }
 
         [Fact]
-        public async Task ReceiveMessageChannelsHandsOutTheWaitingMessages()
+        public async Task ReceiveMessageChannelsHandsOutTheWaitingMessagesPastOneThatFails()
         {
             var queueName = Broker.NewName();
             var producer = new RabitMQProducer(queueName);
             Assert.True(await producer.SendMessage("1"));
+            Assert.True(await producer.SendMessage("bad"));
             Assert.True(await producer.SendMessage("2"));
             var consumer = new RabbitMqConsumer("");
             var received = new ConcurrentQueue<string>();
-            await consumer.ReceiveMessageChannels<string, string>(queueName, Broker.Collect(received));
+            var collect = Broker.Collect(received);
+            await consumer.ReceiveMessageChannels<string, string>(queueName, message => message == "\"bad\"" ? throw new FormatException(message) : collect(message));
             await Broker.Until(() => received.Count == 2);
             Assert.Equal(new[] { "\"1\"", "\"2\"" }, received);
             await consumer.Close();

@@ -5,30 +5,30 @@ using System.Text;
 
 namespace RabbitMq.Tests
 {
+    [Collection(nameof(Alone))]
     public class RabbitMqStreamTests
     {
-        private static async Task<RabbitMqStream> Connected()
-        {
-            var rabbitMqStream = new RabbitMqStream();
-            await Broker.Until(() => rabbitMqStream.StreamSystem != null);
-            return rabbitMqStream;
-        }
-
         [Fact]
-        public async Task PublishedMessageReachesTheFunctionWithTheStreamName()
+        public async Task PublishedMessageReachesTheFunctionWithTheStreamNameAndAFailureIsWritten()
         {
             var streamName = Broker.NewName();
-            var rabbitMqStream = await Connected();
+            var rabbitMqStream = new RabbitMqStream();
             var received = new ConcurrentQueue<string>();
             await rabbitMqStream.ReceiveStreamMessages<string, string>(streamName, (message, stream) =>
             {
-                received.Enqueue($"{stream}: {message}");
+                received.Enqueue(message == "bad" ? throw new FormatException("not handled") : $"{stream}: {message}");
                 return message;
             });
+            var console = new StringWriter();
+            var standardOutput = Console.Out;
+            Console.SetOut(console);
             var producer = await Producer.Create(new ProducerConfig(rabbitMqStream.StreamSystem, streamName));
+            await producer.Send(new Message(Encoding.UTF8.GetBytes("bad")));
             await producer.Send(new Message(Encoding.UTF8.GetBytes("hello")));
             await Broker.Until(() => received.Count == 1);
+            Console.SetOut(standardOutput);
             Assert.Equal($"{streamName}: hello", received.Single());
+            Assert.Contains($"{streamName}: not handled", console.ToString());
             await producer.Close();
             await rabbitMqStream.Close();
         }
@@ -37,7 +37,6 @@ namespace RabbitMq.Tests
         public async Task StreamIsDeletedOnceNoMessageHasComeForTheTimeout()
         {
             var streamName = Broker.NewName();
-            // right after new RabbitMqStream() the first try finds no stream system yet, so this goes through the retry
             var rabbitMqStream = new RabbitMqStream();
             await rabbitMqStream.ReceiveStreamMessages<string, string>(streamName, (message, stream) => message, TimeSpan.FromSeconds(2));
             Assert.True(await rabbitMqStream.StreamSystem.StreamExists(streamName));
@@ -49,9 +48,9 @@ namespace RabbitMq.Tests
         {
             var streamName = Broker.NewName();
             var plainStreamName = Broker.NewName();
-            var rabbitMqStream = await Connected();
-            await rabbitMqStream.ReceiveStreamMessages<string, string>(streamName, (message, stream) => message);
+            var rabbitMqStream = new RabbitMqStream();
             await rabbitMqStream.ReceiveStreamMessages(plainStreamName);
+            await rabbitMqStream.ReceiveStreamMessages<string, string>(streamName, (message, stream) => message);
             Assert.True(await rabbitMqStream.StreamSystem.StreamExists(plainStreamName));
 
             await rabbitMqStream.Close(streamName);

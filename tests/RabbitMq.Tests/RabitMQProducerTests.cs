@@ -1,8 +1,10 @@
 using Newtonsoft.Json;
 using RabbitMQ.Client;
+using RabbitMQ.Client.Exceptions;
 
 namespace RabbitMq.Tests
 {
+    [Collection(nameof(Alone))]
     public class RabitMQProducerTests
     {
         [Fact]
@@ -52,6 +54,22 @@ namespace RabbitMq.Tests
             var queueName = Broker.NewName();
             new RabitMQProducer(queueName).GetMessage(new DataModel.Request.Atlantis.SendNotiMsgExtractRequest { ExtractId = 7 });
             Assert.Equal("{\"ExtractId\":7}", await Broker.Next(queueName));
+        }
+
+        [Fact]
+        public async Task EachCallClosesItsConnectionAlsoWhenTheBrokerRefusesIt()
+        {
+            var lockedQueue = Broker.NewName();
+            using var channel = Broker.OpenChannel();
+            channel.QueueDeclare(lockedQueue, durable: false, exclusive: true, autoDelete: false);
+            var openConnections = Broker.OpenConnections();
+            var producer = new RabitMQProducer(lockedQueue);
+            Assert.False(await producer.SendMessage("locked"));
+            Assert.False(await producer.SendMessage("locked", false, null));
+            producer.ExchangeConfig(Broker.NewName(), ExchangeType.Direct, "global");
+            Assert.Throws<OperationInterruptedException>(() => producer.SetExchangeBiding(Broker.NewName()));
+            new RabitMQProducer(Broker.NewName()).GetMessage("plain");
+            await Broker.Until(() => Broker.OpenConnections() == openConnections);
         }
 
         [Fact]
