@@ -8,7 +8,7 @@ namespace RabbitMq
 {
     public class RabitMQProducer : IRabbitMqProducer
     {
-        private string aqmqpsUrl = Settings.AMQPUrlRabbitMq;
+        private string amqpUrl = Settings.AMQPUrlRabbitMq;
         private string hostName = Settings.HostNameRabbitMq;
         private int? port = Settings.PortRabbitMq ?? 5672;
         private string userName = Settings.UserNameRabbitMq;
@@ -55,9 +55,9 @@ namespace RabbitMq
             try
             {
                 ConnectionFactory factory;
-                if (!string.IsNullOrEmpty(aqmqpsUrl))
+                if (!string.IsNullOrEmpty(amqpUrl))
                 {
-                    factory = new ConnectionFactory() { Uri = new(aqmqpsUrl) };
+                    factory = new ConnectionFactory() { Uri = new(amqpUrl) };
                 }
                 else
                 {
@@ -107,9 +107,9 @@ namespace RabbitMq
             try
             {
                 ConnectionFactory factory;
-                if (!string.IsNullOrEmpty(aqmqpsUrl))
+                if (!string.IsNullOrEmpty(amqpUrl))
                 {
-                    factory = new ConnectionFactory() { Uri = new(aqmqpsUrl) };
+                    factory = new ConnectionFactory() { Uri = new(amqpUrl) };
                 }
                 else
                 {
@@ -157,9 +157,9 @@ namespace RabbitMq
         {
             //get connection
             ConnectionFactory factory;
-            if (!string.IsNullOrEmpty(aqmqpsUrl))
+            if (!string.IsNullOrEmpty(amqpUrl))
             {
-                factory = new ConnectionFactory() { Uri = new(aqmqpsUrl) };
+                factory = new ConnectionFactory() { Uri = new(amqpUrl) };
             }
             else
             {
@@ -235,9 +235,9 @@ namespace RabbitMq
                     {
 
                         ConnectionFactory factory;
-                        if (!string.IsNullOrEmpty(aqmqpsUrl))
+                        if (!string.IsNullOrEmpty(amqpUrl))
                         {
-                            factory = new ConnectionFactory() { Uri = new(aqmqpsUrl) };
+                            factory = new ConnectionFactory() { Uri = new(amqpUrl) };
                         }
                         else
                         {
