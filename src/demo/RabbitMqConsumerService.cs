@@ -37,11 +37,11 @@ namespace RabbitMq
                         newRabbitMqConsumer.ConsumerExchangeConfig("extestdirect", ExchangeType.Direct, "global");
                         break;
                     case 5:
-                        var heardersExchangeArguments = new Dictionary<string, object>();
-                        heardersExchangeArguments.Add("x-match", "any");
-                        heardersExchangeArguments.Add("name", "global");
+                        var headersExchangeArguments = new Dictionary<string, object>();
+                        headersExchangeArguments.Add("x-match", "any");
+                        headersExchangeArguments.Add("name", "global");
 
-                        newRabbitMqConsumer.ConsumerExchangeConfig("extestheader", ExchangeType.Headers, heardersExchangeArguments);
+                        newRabbitMqConsumer.ConsumerExchangeConfig("extestheader", ExchangeType.Headers, headersExchangeArguments);
                         break;
                 }
                 _rabbitMqConsumers.Add(newRabbitMqConsumer);
@@ -89,22 +89,22 @@ namespace RabbitMq
                         newRabbitMqConsumer.ConsumerExchangeConfig("extestdirect", ExchangeType.Direct, "global");
                         break;
                     case 5:
-                        var heardersExchangeArguments = new Dictionary<string, object>();
-                        heardersExchangeArguments.Add("x-match", "any");
-                        heardersExchangeArguments.Add("name", "global");
+                        var headersExchangeArguments = new Dictionary<string, object>();
+                        headersExchangeArguments.Add("x-match", "any");
+                        headersExchangeArguments.Add("name", "global");
 
-                        newRabbitMqConsumer.ConsumerExchangeConfig("extestheader", ExchangeType.Headers, heardersExchangeArguments);
+                        newRabbitMqConsumer.ConsumerExchangeConfig("extestheader", ExchangeType.Headers, headersExchangeArguments);
                         break;
                 }
                 newRabbitMqConsumer.ReceiveMessage();
             }
 
-            RabbitMqConsumer newRabbitMqConsumer3 = new RabbitMqConsumer(_rabbitMqConsumer.Factory, _rabbitMqConsumer.Connetion);
-            Func<string, string> func3 = (string message) =>
+            RabbitMqConsumer channelRabbitMqConsumer = new RabbitMqConsumer(_rabbitMqConsumer.Factory, _rabbitMqConsumer.Connetion);
+            Func<string, string> channelFunc = (string message) =>
             {
                 return message;
             };
-            newRabbitMqConsumer3.ReceiveMessageChannels<string, string>("demo.channel", func3);
+            channelRabbitMqConsumer.ReceiveMessageChannels<string, string>("demo.channel", channelFunc);
             return Task.CompletedTask;
         }
 
