@@ -27,15 +27,14 @@ namespace RabbitMq
         {
             try
             {
-                var system = await StreamSystem.Create(new StreamSystemConfig
+                _streamSystem = await StreamSystem.Create(new StreamSystemConfig
                 {
                     UserName = Settings.UserNameRabbitMq,
                     Password = Settings.PasswordRabbitMq,
                     Endpoints = new List<EndPoint>() { new DnsEndPoint(Settings.HostNameRabbitMq, Settings.PortRabbitMqStream ?? 5552) }
                 });
-                _streamSystem = system;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 await Task.Delay(timeDelayReconnect);
                 await Init();
@@ -128,7 +127,7 @@ namespace RabbitMq
                 }
                 
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 await Task.Delay(timeDelayReconnect);
                 await ReceiveStreamMessages(streamName, func, timeout);
@@ -149,7 +148,7 @@ namespace RabbitMq
                 }
                 
             }
-            catch (Exception e)
+            catch (Exception)
             {
 
             }
